@@ -1,6 +1,5 @@
 namespace ScheduleIMinimap;
 
-using Il2CppInterop.Runtime;
 using UnityEngine;
 
 /// <summary>Owns vector badge textures/sprites for customer status.</summary>

@@ -129,15 +129,15 @@ internal sealed class CustomerMarkers : IDisposable
             // The whole marker radius must fit inside the viewport. A viewport no larger than the
             // marker hides it.
             var visible = halfSize > marker.Radius &&
-                MapMath.IsInside(point.x, point.y, halfSize - marker.Radius, circle);
+                MapMath.IsInside(point.X, point.Y, halfSize - marker.Radius, circle);
             marker.Root.gameObject.SetActive(visible);
             if (!visible) continue;
-            marker.Root.anchoredPosition = new Vector2((float)point.x, (float)point.y);
+            marker.Root.anchoredPosition = new Vector2((float)point.X, (float)point.Y);
             marker.Root.localRotation = Quaternion.identity;
             // Labels are placed in dictionary order. A label placed earlier keeps its space and
             // later ones must avoid it.
             var placedLabel = marker.UsesName && font != null && marker.LabelWidth > 0 &&
-                PlaceLabel(marker, (float)point.x, (float)point.y, halfSize, circle);
+                PlaceLabel(marker, (float)point.X, (float)point.Y, halfSize, circle);
             marker.LabelRect.gameObject.SetActive(placedLabel);
         }
     }

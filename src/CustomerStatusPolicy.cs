@@ -1,5 +1,8 @@
 namespace ScheduleIMinimap;
 
+[Flags]
+internal enum CustomerStatus { None = 0, ActiveDeal = 1, AlreadyPurchased = 2, RegionLocked = 4 }
+
 /// <summary>Classifies customer lock and deal status.</summary>
 internal static class CustomerStatusPolicy
 {

@@ -11,6 +11,8 @@ using Il2CppScheduleOne.UI.Phone;
 using Il2CppScheduleOne.UI.Phone.Map;
 using Il2CppScheduleOne.Vehicles;
 
+[assembly: MelonInfo(typeof(ScheduleIMinimap.MinimapMod), "Minimap", "1.0.1", null)]
+
 namespace ScheduleIMinimap;
 
 /// <summary>
@@ -75,6 +77,29 @@ public sealed class MinimapMod : MelonMod
     private void DestroyHud() { hud?.Dispose(); hud = null; }
 }
 
+/// <summary>
+/// Reads the zoom keys once a frame. Update returns true when a key changed the zoom; the new
+/// zoom is saved at once.
+/// </summary>
+internal sealed class ZoomInput
+{
+    internal bool Update(Settings settings)
+    {
+        bool zoomIn = IsDown(settings.ZoomInKey.Value);
+        if (!zoomIn && !IsDown(settings.ZoomOutKey.Value)) return false;
+        float zoom = MapMath.NextZoom(settings.Zoom.Value, settings.ZoomStep.Value, zoomIn);
+        // At a limit the step changes nothing, so nothing is saved.
+        if (zoom == settings.Zoom.Value) return false;
+        settings.Zoom.Value = zoom; settings.Save();
+        return true;
+    }
+    private static bool IsDown(KeyCode key) => key != KeyCode.None && Input.GetKeyDown(key);
+}
+
+internal enum MapShape { Circle, Square }
+internal enum MapCorner { TopLeft, TopRight, BottomLeft, BottomRight }
+internal enum CustomerMarkerStyle { Portrait, Dot }
+
 internal sealed class Settings
 {
     private readonly MelonPreferences_Category category;
@@ -103,11 +128,11 @@ internal sealed class Settings
         Enabled = Add("Enabled",true,"Show minimap","Enable or disable the HUD map.",changed); Shape = Add("Shape",MapShape.Circle,"Map shape","Circle or square clipping.",changed); Corner = Add("Corner",MapCorner.TopRight,"Screen corner","Choose a corner to avoid other HUD mods.",changed);
         Size = Add("Size",240,"Map size","120–480 units, relative to a 1920x1080 HUD.",changed); Zoom = Add("Zoom",3f,"Zoom","0.1–12. Lower values show much more of the town.",changed); Opacity=Add("Opacity",.95f,"Opacity","0.1–1. Applies to the entire minimap.",changed); Rotate=Add("Rotate",false,"Rotate with view","Keep your viewing direction at the top.",changed); HideInMenus=Add("HideInMenus",true,"Hide during menus","Hide while the phone, pause menu or another game UI is open.",changed); ShowCoop=Add("ShowCoop",true,"Show co-op players","Show nearby connected players in cyan.",changed); Margin=Add("Margin",24,"Corner margin","0–200 units from the screen edges.",changed); OffsetX=Add("OffsetX",0,"Horizontal offset","-1000–1000 HUD units. Positive moves right from the chosen corner.",changed); OffsetY=Add("OffsetY",0,"Vertical offset","-1000–1000 HUD units. Positive moves up from the chosen corner.",changed); ZoomInKey=Add("ZoomInKey",KeyCode.PageUp,"Zoom in key","Keyboard key; None disables it. Ignored while a menu is open.",changed); ZoomOutKey=Add("ZoomOutKey",KeyCode.PageDown,"Zoom out key","Keyboard key; None disables it. Ignored while a menu is open.",changed); ZoomStep=Add("ZoomStep",0.5f,"Zoom per key press","0.1–3. Each press saves the new zoom level.",changed);
         BorderEnabled=Add("BorderEnabled",true,"Show border","Show a border around either map shape.",changed); BorderWidth=Add("BorderWidth",4,"Border thickness","0–24 reference HUD units.",changed); BorderColor=Add("BorderColor",new Color(.18f,.22f,.27f,1),"Border color","Color and transparency of the border.",changed); OutlineEnabled=Add("OutlineEnabled",true,"Show outer outline","Draw an outer outline around the border.",changed); OutlineWidth=Add("OutlineWidth",2,"Outline thickness","0–12 reference HUD units.",changed); OutlineColor=Add("OutlineColor",new Color(.02f,.025f,.03f,1),"Outline color","Color and transparency of the outer outline.",changed);
-        ShowCustomers=Add("ShowCustomers",true,"Show customers","Show customers and eligible potential customers on the map.",changed); CustomerStyle=Add("CustomerStyle",CustomerMarkerStyle.Portraits,"Customer marker style","Small faces or dots with names. Missing faces use named dots.",changed); CustomerMarkerSize=Add("CustomerMarkerSize",24,"Customer marker size","12–40 reference HUD units for portraits. Dots are smaller.",changed); CustomerNameSize=Add("CustomerNameSize",11,"Customer name size","8–18 reference HUD units.",changed);
+        ShowCustomers=Add("ShowCustomers",true,"Show customers","Show customers and eligible potential customers on the map.",changed); CustomerStyle=Add("CustomerStyle",CustomerMarkerStyle.Portrait,"Customer marker style","Small faces or dots with names. Missing faces use named dots.",changed); CustomerMarkerSize=Add("CustomerMarkerSize",24,"Customer marker size","12–40 reference HUD units for portraits. Dots are smaller.",changed); CustomerNameSize=Add("CustomerNameSize",11,"Customer name size","8–18 reference HUD units.",changed);
         ShowPotentialCustomers=Add("ShowPotentialCustomers",true,"Show potential customers","Show the potential customers identified by the game's map.",changed); HighlightPotentialCustomers=Add("HighlightPotentialCustomers",true,"Highlight potential customers","Give potential customers a colored halo.",changed); CustomerColor=Add("CustomerColor",new Color(.25f,.9f,.65f,1),"Customer color","Color of customer dots and portrait borders.",changed); PotentialCustomerColor=Add("PotentialCustomerColor",new Color(.75f,.35f,1,1),"Potential customer color","Highlight color for potential customers.",changed);
         ShowAlreadyPurchased=Add("ShowAlreadyPurchased",true,"Show already purchased","Show a check while a completed purchase blocks another offer in the game's dialogue.",changed); ShowActiveDeals=Add("ShowActiveDeals",true,"Show active deals","Show a clock for accepted deals awaiting delivery.",changed); AlreadyPurchasedColor=Add("AlreadyPurchasedColor",new Color(.2f,.85f,.3f,1),"Already purchased color","Color of the completed-purchase check badge.",changed); ActiveDealColor=Add("ActiveDealColor",new Color(.25f,.65f,1,1),"Active deal color","Color of the accepted-deal clock badge.",changed);
         ShowRegionLockedCustomers=Add("ShowRegionLockedCustomers",true,"Show region-locked customers","Show customers in locked regions with a lock badge.",changed); RegionLockedColor=Add("RegionLockedColor",new Color(.7f,.72f,.77f,1),"Region lock color","Color of locked-region customer markers and lock badges.",changed);
-        ShowDealers=Add("ShowDealers",true,"Show dealers","Show hired dealers on the minimap.",changed); DealerStyle=Add("DealerStyle",CustomerMarkerStyle.Portraits,"Dealer marker style","Portraits or dots with names, plus a dealer badge. Missing faces use named dots.",changed); DealerMarkerSize=Add("DealerMarkerSize",24,"Dealer marker size","12–40 reference HUD units for portraits. Dots are smaller.",changed); DealerNameSize=Add("DealerNameSize",11,"Dealer name size","8–18 reference HUD units for dealer names.",changed); DealerColor=Add("DealerColor",new Color(1f,.7f,.2f,1),"Dealer color","Color of dealer dots, portrait borders, and dealer badges.",changed);
+        ShowDealers=Add("ShowDealers",true,"Show dealers","Show hired dealers on the minimap.",changed); DealerStyle=Add("DealerStyle",CustomerMarkerStyle.Portrait,"Dealer marker style","Portraits or dots with names, plus a dealer badge. Missing faces use named dots.",changed); DealerMarkerSize=Add("DealerMarkerSize",24,"Dealer marker size","12–40 reference HUD units for portraits. Dots are smaller.",changed); DealerNameSize=Add("DealerNameSize",11,"Dealer name size","8–18 reference HUD units for dealer names.",changed); DealerColor=Add("DealerColor",new Color(1f,.7f,.2f,1),"Dealer color","Color of dealer dots, portrait borders, and dealer badges.",changed);
         ShowVehicles=Add("ShowVehicles",true,"Show owned vehicles","Show owned vehicles. Hide your current vehicle, and occupied co-op vehicles while co-op markers are shown.",changed); ShowVehicleNames=Add("ShowVehicleNames",true,"Show vehicle names","Show the native vehicle name or vehicle code beside its icon.",changed); VehicleMarkerSize=Add("VehicleMarkerSize",18,"Vehicle marker size","12–32 reference HUD units for car and bike icons.",changed); VehicleNameSize=Add("VehicleNameSize",11,"Vehicle name size","8–18 reference HUD units for vehicle names.",changed); VehicleColor=Add("VehicleColor",new Color(.5f,.8f,1f,1),"Vehicle color","Color of owned vehicle icons.",changed);
         // Saving after all entries exist writes any newly added keys with their defaults to the
         // file.
@@ -128,6 +153,8 @@ internal sealed class Settings
     /// </summary>
     internal void Dispose() { foreach(Action remove in unsubscribe) remove(); unsubscribe.Clear(); }
 }
+
+internal enum WorldMarkerKind { Dealer, Car, Bike }
 
 /// <summary>
 /// Id is the Unity instance id, used to skip duplicate sources.
