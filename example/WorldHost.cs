@@ -80,10 +80,11 @@ public sealed class WorldHost
                 break;
             case "player":
             case "coop":
-                Player player = Thing<Player>(command + " " + name);
+                // There is one local player; co-op players go by name.
+                Player player = Thing<Player>(command == "player" ? "player" : "coop " + name);
                 if (command == "player") Player.Local = player;
                 if (!Player.PlayerList.Contains(player)) Player.PlayerList.Add(player);
-                Place(player, Number, Arg);
+                Place(player, Number);
                 player.IsInVehicle = Arg("vehicle") != "";
                 player.CurrentVehicle = player.IsInVehicle ? Thing<NetworkObject>("vehicle " + Arg("vehicle")) : null;
                 break;
@@ -104,7 +105,7 @@ public sealed class WorldHost
             case "vehicle":
                 LandVehicle vehicle = Thing<LandVehicle>("vehicle " + name);
                 Thing<NetworkObject>("vehicle " + name);
-                Place(vehicle, Number, Arg);
+                Place(vehicle, Number);
                 vehicle.VehicleName = name; vehicle.VehicleCode = Arg("code"); vehicle.IsPlayerOwned = Has("owned");
                 var manager = NetworkSingleton<VehicleManager>.Instance ??= Make<VehicleManager>("Vehicle manager");
                 manager.PlayerOwnedVehicles.Remove(vehicle); manager.AllVehicles.Remove(vehicle);
@@ -191,7 +192,7 @@ public sealed class WorldHost
 
     private void Person(NPC npc, string name, Func<string, string, string> arg, Func<string, float, float> number, Func<string, bool> has)
     {
-        Place(npc, number, arg);
+        Place(npc, number);
         npc.FullName = name; npc.FirstName = name.Split(' ')[0];
         npc.Health!.IsDead = has("dead");
         npc.gameObject.SetActive(!has("inactive"));
@@ -201,7 +202,7 @@ public sealed class WorldHost
         npc.CurrentVehicle = npc.IsInVehicle ? Thing<LandVehicle>("vehicle " + arg("vehicle", "")) : null;
     }
 
-    private static void Place(Component thing, Func<string, float, float> number, Func<string, string, string> arg)
+    private static void Place(Component thing, Func<string, float, float> number)
     {
         thing.transform.position = new Vector3(number("x", 0f), 0f, number("z", 0f));
         thing.transform.rotation = Quaternion.Euler(0f, number("facing", 0f), 0f);

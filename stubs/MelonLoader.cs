@@ -12,12 +12,10 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string? author)
         {
-            SystemType = type; Name = name; Version = version; Author = author;
+            SystemType = type; Name = name;
         }
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string? Author { get; }
     }
 
     public abstract class MelonMod
@@ -58,8 +56,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal init; } = "";
-        public string? DisplayName { get; internal init; }
-        public string? Description { get; internal init; }
         /// <summary>What a settings screen sets, without knowing the entry's type.</summary>
         public abstract object? BoxedValue { get; set; }
         internal abstract TomlValue Serialize();
@@ -88,18 +84,17 @@ namespace MelonLoader
     {
         private readonly List<MelonPreferences_Entry> entries = new();
         private readonly TomlTable? stored;
-        internal MelonPreferences_Category(string identifier, string? displayName)
+        internal MelonPreferences_Category(string identifier)
         {
-            Identifier = identifier; DisplayName = displayName;
+            Identifier = identifier;
             stored = MelonPreferences.ReadFile().TryGetValue(identifier, out TomlValue? table) ? table as TomlTable : null;
         }
         public string Identifier { get; }
-        public string? DisplayName { get; }
 
         /// <summary>The value the file holds for the key wins when it reads as T; else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string? display_name = null, string? description = null)
         {
-            var entry = new MelonPreferences_Entry<T> { Identifier = identifier, DisplayName = display_name, Description = description };
+            var entry = new MelonPreferences_Entry<T> { Identifier = identifier };
             entry.Load(default_value);
             if (stored is not null && stored.TryGetValue(identifier, out TomlValue? value))
             {
@@ -133,7 +128,7 @@ namespace MelonLoader
         public static MelonPreferences_Category CreateCategory(string identifier, string? display_name = null)
         {
             categories.RemoveAll(c => c.Identifier == identifier);
-            var category = new MelonPreferences_Category(identifier, display_name);
+            var category = new MelonPreferences_Category(identifier);
             categories.Add(category);
             return category;
         }

@@ -29,7 +29,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 forward => new(0f, 0f, 1f);
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -83,8 +82,6 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
-        public Vector2 min => new(xMin, yMin);
-        public Vector2 max => new(xMax, yMax);
         public Vector2 center => new(x + width / 2f, y + height / 2f);
         public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
     }

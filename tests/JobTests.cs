@@ -14,8 +14,9 @@ public class LoadTests : WorldTest
         Assert.Contains("[Minimap] v1.0.1", Log.ToString());
         string file = File.ReadAllText("UserData/MelonPreferences.cfg");
         Assert.Equal(45, new TomlParser().Parse(file).GetSubTable("ScheduleIMinimap").Keys.Count);
-        File.WriteAllText("UserData/MelonPreferences.cfg", file.Replace("Size = 240", "Size = 300").Replace("\"TopRight\"", "\"BottomLeft\""));
+        File.WriteAllText("UserData/MelonPreferences.cfg", "[Other]\nKeep = 1\n" + file.Replace("Size = 240", "Size = 300").Replace("\"TopRight\"", "\"BottomLeft\""));
         World(Town + "frames 1");
+        Assert.Contains("Keep = 1", File.ReadAllText("UserData/MelonPreferences.cfg"));
         Assert.Equal(new Vector2(300f, 300f), Named("Viewport").sizeDelta);
         Assert.Equal(new Vector2(180f, 180f), Named("Viewport").anchoredPosition);
     }

@@ -51,5 +51,5 @@ public abstract class WorldTest : IDisposable
     /// <summary>The marker whose name label reads this; every marker has one, shown or not.</summary>
     protected RectTransform Marker(string name) => (RectTransform)All().First(t => t.GetComponent<Text>()?.text == name).parent!;
 
-    protected static bool Shown(Transform node) => node.gameObject.activeInHierarchy;
+    protected static bool Shown(Transform? node) => node!.gameObject.activeInHierarchy;
 }
