@@ -29,6 +29,8 @@ public sealed class WorldHost
 {
     private readonly MelonMod mod;
     private readonly Dictionary<string, GameObject> named = new();
+    /// <summary>The words of the line being read, after its command.</summary>
+    private List<string> args = new();
 
     /// <summary>Clears what an earlier world left, then loads the mod as the loader does.</summary>
     public WorldHost()
@@ -50,7 +52,9 @@ public sealed class WorldHost
         {
             // A word may hold a quoted part with spaces, as in name="Anna Lee"; the quotes are dropped.
             var words = Regex.Matches(line.Split('#')[0], "[^\\s\"]*\"[^\"]*\"|\\S+").Select(m => m.Value.Replace("\"", "")).ToList();
-            if (words.Count > 0) Do(words[0], words.Skip(1).ToList());
+            if (words.Count == 0) continue;
+            args = words.Skip(1).ToList();
+            Do(words[0]);
         }
     }
 
@@ -59,11 +63,12 @@ public sealed class WorldHost
 
     public GameObject? Hud => SceneManager.GetActiveScene().GetRootGameObjects().FirstOrDefault(g => g.GetComponent<Canvas>() != null);
 
-    private void Do(string command, List<string> args)
+    private string Arg(string key, string fallback = "") => args.FirstOrDefault(a => a.StartsWith(key + "="))?[(key.Length + 1)..] ?? fallback;
+    private float Number(string key, float fallback = 0f) => float.Parse(Arg(key, fallback.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
+    private bool Has(string flag) => args.Contains(flag);
+
+    private void Do(string command)
     {
-        string Arg(string key, string fallback = "") => args.FirstOrDefault(a => a.StartsWith(key + "="))?[(key.Length + 1)..] ?? fallback;
-        float Number(string key, float fallback = 0f) => float.Parse(Arg(key, fallback.ToString(CultureInfo.InvariantCulture)), CultureInfo.InvariantCulture);
-        bool Has(string flag) => args.Contains(flag);
         string name = args.Count > 0 ? args[0] : "";
         switch (command)
         {
@@ -72,7 +77,7 @@ public sealed class WorldHost
                 Singleton<LoadManager>.Instance.IsGameLoaded = name == "loaded";
                 Singleton<LoadManager>.Instance.IsLoading = name == "loading";
                 break;
-            case "map": SetUpMap(Arg, Number, Has); break;
+            case "map": SetUpMap(); break;
             case "region":
                 Singleton<Map>.Instance ??= Make<Map>("Map");
                 Singleton<Map>.Instance.Regions.RemoveAll(r => r.Region == name);
@@ -84,7 +89,7 @@ public sealed class WorldHost
                 Player player = Thing<Player>(command == "player" ? "player" : "coop " + name);
                 if (command == "player") Player.Local = player;
                 if (!Player.PlayerList.Contains(player)) Player.PlayerList.Add(player);
-                Place(player, Number);
+                Place(player);
                 player.IsInVehicle = Arg("vehicle") != "";
                 player.CurrentVehicle = player.IsInVehicle ? Thing<NetworkObject>("vehicle " + Arg("vehicle")) : null;
                 break;
@@ -93,10 +98,10 @@ public sealed class WorldHost
                 camera.Camera ??= new GameObject("Camera").AddComponent<Camera>();
                 camera.Camera.transform.rotation = Quaternion.Euler(Number("pitch"), Number("facing"), 0f);
                 break;
-            case "customer": SetUpCustomer(name, Arg, Number, Has); break;
+            case "customer": SetUpCustomer(name); break;
             case "dealer":
                 Dealer dealer = Thing<Dealer>("dealer " + name);
-                Person(dealer, name, Arg, Number, Has);
+                Person(dealer, name);
                 dealer.IsRecruited = Has("recruited");
                 if (!Dealer.AllPlayerDealers.Contains(dealer)) Dealer.AllPlayerDealers.Add(dealer);
                 // A dealer also carries a Customer, as in the game.
@@ -105,7 +110,7 @@ public sealed class WorldHost
             case "vehicle":
                 LandVehicle vehicle = Thing<LandVehicle>("vehicle " + name);
                 Thing<NetworkObject>("vehicle " + name);
-                Place(vehicle, Number);
+                Place(vehicle);
                 vehicle.VehicleName = name; vehicle.VehicleCode = Arg("code"); vehicle.IsPlayerOwned = Has("owned");
                 var manager = NetworkSingleton<VehicleManager>.Instance ??= Make<VehicleManager>("Vehicle manager");
                 manager.PlayerOwnedVehicles.Remove(vehicle); manager.AllVehicles.Remove(vehicle);
@@ -141,45 +146,45 @@ public sealed class WorldHost
         }
     }
 
-    private void SetUpMap(Func<string, string, string> arg, Func<string, float, float> number, Func<string, bool> has)
+    private void SetUpMap()
     {
         MapApp app = Make<MapApp>("Map app");
         RectTransform background = new GameObject("Map background").AddComponent<RectTransform>();
         background.SetParent(app.transform, false);
-        background.sizeDelta = new Vector2(number("width", 2048f), number("height", 2048f));
+        background.sizeDelta = new Vector2(Number("width", 2048f), Number("height", 2048f));
         Image image = background.gameObject.AddComponent<Image>();
         Sprite sprite = Sprite.Create(new Texture2D((int)background.sizeDelta.x, (int)background.sizeDelta.y, TextureFormat.RGBA32, false), new Rect(0f, 0f, background.sizeDelta.x, background.sizeDelta.y), new Vector2(0.5f, 0.5f), 100f);
         sprite.name = "Phone map";
         // The sprite stands in one slot: the image's override sprite, its own sprite, or the app's main map sprite.
-        string slot = arg("sprite", "image");
+        string slot = Arg("sprite", "image");
         if (slot == "override") image.overrideSprite = sprite; else if (slot == "main") app.MainMapSprite = sprite; else image.sprite = sprite;
         RectTransform container = new GameObject("PoI container").AddComponent<RectTransform>();
         container.SetParent(background, false);
         container.anchorMin = Vector2.zero; container.anchorMax = Vector2.one; container.sizeDelta = Vector2.zero;
-        app.BackgroundImage = has("nobackground") ? null : image;
+        app.BackgroundImage = Has("nobackground") ? null : image;
         app.PoIContainer = container;
-        PlayerSingleton<MapApp>.Instance = has("noapp") ? null : app;
+        PlayerSingleton<MapApp>.Instance = Has("noapp") ? null : app;
         var utility = Singleton<MapPositionUtility>.Instance ??= Make<MapPositionUtility>("Map position utility");
-        utility.Scale = number("scale", 1f);
-        utility.Origin = has("noorigin") ? null : new GameObject("Map origin").transform;
-        if (utility.Origin != null) utility.Origin.position = new Vector3(number("originx", 0f), 0f, number("originz", 0f));
+        utility.Scale = Number("scale", 1f);
+        utility.Origin = Has("noorigin") ? null : new GameObject("Map origin").transform;
+        if (utility.Origin != null) utility.Origin.position = new Vector3(Number("originx", 0f), 0f, Number("originz", 0f));
         Singleton<Map>.Instance ??= Make<Map>("Map");
     }
 
-    private void SetUpCustomer(string name, Func<string, string, string> arg, Func<string, float, float> number, Func<string, bool> has)
+    private void SetUpCustomer(string name)
     {
         NPC npc = Thing<NPC>("customer " + name);
-        Person(npc, name, arg, number, has);
-        npc.RelationData!.Unlocked = !has("locked");
-        npc.Region = arg("region", "");
+        Person(npc, name);
+        npc.RelationData!.Unlocked = !Has("locked");
+        npc.Region = Arg("region", "");
         Customer customer = Thing<Customer>("customer " + name);
         customer.potentialCustomerPoI ??= npc.gameObject.AddComponent<POI>();
-        customer.potentialCustomerPoI.enabled = has("poi");
-        string reason = arg("reason", "");
+        customer.potentialCustomerPoI.enabled = Has("poi");
+        string reason = Arg("reason", "");
         customer.OfferRefusal = reason == "" ? null : reason;
-        string contract = arg("contract", "");
+        string contract = Arg("contract", "");
         customer.CurrentContract = contract == "" ? null : new Contract { State = Enum.Parse<EQuestState>(contract) };
-        Listed(customer, npc, !has("locked"));
+        Listed(customer, npc, !Has("locked"));
     }
 
     private static void Listed(Customer customer, NPC npc, bool unlocked)
@@ -190,22 +195,22 @@ public sealed class WorldHost
         (unlocked ? Customer.UnlockedCustomers : Customer.LockedCustomers).Add(customer);
     }
 
-    private void Person(NPC npc, string name, Func<string, string, string> arg, Func<string, float, float> number, Func<string, bool> has)
+    private void Person(NPC npc, string name)
     {
-        Place(npc, number);
+        Place(npc);
         npc.FullName = name; npc.FirstName = name.Split(' ')[0];
-        npc.Health!.IsDead = has("dead");
-        npc.gameObject.SetActive(!has("inactive"));
-        npc.MugshotSprite = has("mugshot") ? Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f) : null;
+        npc.Health!.IsDead = Has("dead");
+        npc.gameObject.SetActive(!Has("inactive"));
+        npc.MugshotSprite = Has("mugshot") ? Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f) : null;
         if (npc.MugshotSprite != null) npc.MugshotSprite.name = "Mugshot " + name;
-        npc.IsInVehicle = arg("vehicle", "") != "";
-        npc.CurrentVehicle = npc.IsInVehicle ? Thing<LandVehicle>("vehicle " + arg("vehicle", "")) : null;
+        npc.IsInVehicle = Arg("vehicle", "") != "";
+        npc.CurrentVehicle = npc.IsInVehicle ? Thing<LandVehicle>("vehicle " + Arg("vehicle", "")) : null;
     }
 
-    private static void Place(Component thing, Func<string, float, float> number)
+    private void Place(Component thing)
     {
-        thing.transform.position = new Vector3(number("x", 0f), 0f, number("z", 0f));
-        thing.transform.rotation = Quaternion.Euler(0f, number("facing", 0f), 0f);
+        thing.transform.position = new Vector3(Number("x", 0f), 0f, Number("z", 0f));
+        thing.transform.rotation = Quaternion.Euler(0f, Number("facing", 0f), 0f);
     }
 
     private PlayerCamera Cameras() => PlayerSingleton<PlayerCamera>.Instance ??= Make<PlayerCamera>("Player camera");
