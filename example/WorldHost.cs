@@ -153,8 +153,7 @@ public sealed class WorldHost
         background.SetParent(app.transform, false);
         background.sizeDelta = new Vector2(Number("width", 2048f), Number("height", 2048f));
         Image image = background.gameObject.AddComponent<Image>();
-        Sprite sprite = Sprite.Create(new Texture2D((int)background.sizeDelta.x, (int)background.sizeDelta.y, TextureFormat.RGBA32, false), new Rect(0f, 0f, background.sizeDelta.x, background.sizeDelta.y), new Vector2(0.5f, 0.5f), 100f);
-        sprite.name = "Phone map";
+        Sprite sprite = NewSprite("Phone map", (int)background.sizeDelta.x, (int)background.sizeDelta.y);
         // The sprite stands in one slot: the image's override sprite, its own sprite, or the app's main map sprite.
         string slot = Arg("sprite", "image");
         if (slot == "override") image.overrideSprite = sprite; else if (slot == "main") app.MainMapSprite = sprite; else image.sprite = sprite;
@@ -201,8 +200,7 @@ public sealed class WorldHost
         npc.FullName = name; npc.FirstName = name.Split(' ')[0];
         npc.Health!.IsDead = Has("dead");
         npc.gameObject.SetActive(!Has("inactive"));
-        npc.MugshotSprite = Has("mugshot") ? Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f) : null;
-        if (npc.MugshotSprite != null) npc.MugshotSprite.name = "Mugshot " + name;
+        npc.MugshotSprite = Has("mugshot") ? NewSprite("Mugshot " + name, 64, 64) : null;
         npc.IsInVehicle = Arg("vehicle", "") != "";
         npc.CurrentVehicle = npc.IsInVehicle ? Thing<LandVehicle>("vehicle " + Arg("vehicle", "")) : null;
     }
@@ -220,6 +218,13 @@ public sealed class WorldHost
     {
         if (!named.TryGetValue(key, out GameObject? thing) || thing == null) named[key] = thing = new GameObject(key);
         return thing.GetComponent<T>() ?? thing.AddComponent<T>();
+    }
+
+    private static Sprite NewSprite(string name, int width, int height)
+    {
+        Sprite sprite = Sprite.Create(new Texture2D(width, height, TextureFormat.RGBA32, false), new Rect(0f, 0f, width, height), new Vector2(0.5f, 0.5f), 100f);
+        sprite.name = name;
+        return sprite;
     }
 
     private static T Make<T>(string name) where T : Component, new() => new GameObject(name).AddComponent<T>();
