@@ -445,11 +445,11 @@ internal sealed class MinimapHud : IDisposable
             var relative = MapMath.RelativePoint(peer2D.x, peer2D.y, center2D.x, center2D.y,
                                                  zoom, layerAngle);
             // Markers closer than 7 units to the edge are hidden rather than clipped.
-            bool inside = MapMath.IsInside(relative.Item1, relative.Item2, size * 0.5 - 7.0,
+            bool inside = MapMath.IsInside(relative.X, relative.Y, size * 0.5 - 7.0,
                                            circular);
             item.Rect.gameObject.SetActive(inside);
-            if (inside) { item.Rect.anchoredPosition = new Vector2((float)relative.Item1,
-                                                                   (float)relative.Item2); }
+            if (inside) { item.Rect.anchoredPosition = new Vector2((float)relative.X,
+                                                                   (float)relative.Y); }
         }
     }
 
@@ -509,8 +509,8 @@ internal sealed class MinimapHud : IDisposable
         float spriteAspect = sprite.rect.width / sprite.rect.height;
         var fitted = MapMath.FitAspect(rect.x, rect.y, rect.width, rect.height, spriteAspect,
                                        pivot.x, pivot.y);
-        return new Rect((float)fitted.Item1, (float)fitted.Item2, (float)fitted.Item3,
-                        (float)fitted.Item4);
+        return new Rect((float)fitted.X, (float)fitted.Y, (float)fitted.Width,
+                        (float)fitted.Height);
     }
 
     /// <summary>

@@ -17,11 +17,11 @@ internal sealed class WorldMarkerSprites : System.IDisposable
     /// Polygon vertices are in glyph space, -1 to 1 on each axis with y pointing up, listed in
     /// order around the outline.
     /// </summary>
-    private static readonly System.ValueTuple<double, double>[] Cabin =
+    private static readonly (double X, double Y)[] Cabin =
     {
         (-0.5, 0.22), (-0.35, 0.66), (0.35, 0.66), (0.5, 0.22)
     };
-    private static readonly System.ValueTuple<double, double>[] Windshield =
+    private static readonly (double X, double Y)[] Windshield =
     {
         (-0.35, 0.29), (-0.26, 0.53), (0.26, 0.53), (0.35, 0.29)
     };
@@ -119,7 +119,7 @@ internal sealed class WorldMarkerSprites : System.IDisposable
     }
 
     private static double PolygonDistance(double x, double y,
-        ReadOnlySpan<System.ValueTuple<double, double>> vertices)
+        ReadOnlySpan<(double X, double Y)> vertices)
     {
         double distance = double.PositiveInfinity;
         bool inside = false;
