@@ -159,7 +159,7 @@ internal enum WorldMarkerKind { Dealer, Car, Bike }
 /// <summary>
 /// Id is the Unity instance id, used to skip duplicate sources.
 /// </summary>
-internal readonly record struct WorldMarkerSource(int Id,WorldMarkerKind Kind,UnityEngine.Object Target,Transform Tracking,string Name,UnityEngine.Sprite? Portrait);
+internal readonly record struct WorldMarkerSource(int Id,WorldMarkerKind Kind,UnityEngine.Object Target,Transform Tracking,string Name,Sprite? Portrait);
 
 /// <summary>
 /// Every reader swallows its own exceptions and never throws. A failure yields an empty or partial
@@ -200,7 +200,7 @@ internal static class WorldMarkerReader
         var result=new List<WorldMarkerSource>(); var seen=new HashSet<int>();
         try
         {
-            var vehicleManager=Il2CppScheduleOne.DevUtilities.NetworkSingleton<VehicleManager>.Instance; if(vehicleManager == null) return result;
+            var vehicleManager=NetworkSingleton<VehicleManager>.Instance; if(vehicleManager == null) return result;
             try { AddVehicles(vehicleManager.PlayerOwnedVehicles,result,seen); } catch {}
             // Both lists share one seen set, so a vehicle in both is added once from the owned
             // list. AllVehicles still passes through the IsPlayerOwned filter in AddVehicles. Each

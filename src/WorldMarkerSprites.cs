@@ -8,7 +8,7 @@ namespace ScheduleIMinimap;
 /// Builds three 64x64 white glyphs from signed distance functions, negative inside. Image.color
 /// tints them at use.
 /// </summary>
-internal sealed class WorldMarkerSprites : System.IDisposable
+internal sealed class WorldMarkerSprites : IDisposable
 {
     internal Sprite? Dealer => dealerSprite;
     internal Sprite? Vehicle => vehicleSprite;
@@ -154,7 +154,7 @@ internal sealed class WorldMarkerSprites : System.IDisposable
     }
 
     private static (Texture2D, Sprite) CreateGlyph(string name,
-        System.Func<double, double, double> distance)
+        Func<double, double, double> distance)
     {
         // Without mipmaps the glyph is sampled straight from this single 64x64 level.
         Texture2D texture = new(64, 64, TextureFormat.ARGB32, false);
@@ -183,7 +183,7 @@ internal sealed class WorldMarkerSprites : System.IDisposable
             texture.Apply(false, true);
             sprite = Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f), 100f);
             // A null sprite is treated as a failure so the texture is destroyed along with it.
-            if (sprite == null) throw new System.InvalidOperationException(
+            if (sprite == null) throw new InvalidOperationException(
                 "Unable to create a world marker sprite.");
             sprite.name = texture.name;
             return (texture, sprite);

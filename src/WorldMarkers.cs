@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,19 +15,19 @@ namespace ScheduleIMinimap;
 /// RefreshSources rebuilds the marker set at most once a second, and Update positions the markers
 /// every frame.
 /// </summary>
-internal sealed class WorldMarkers : System.IDisposable
+internal sealed class WorldMarkers : IDisposable
 {
-    internal System.Collections.Generic.IReadOnlySet<int> DealerNpcIds { get { return dealerNpcIds; } }
+    internal IReadOnlySet<int> DealerNpcIds { get { return dealerNpcIds; } }
     private readonly RectTransform dealerLayer;
     private readonly RectTransform vehicleLayer;
     private readonly Sprite circleSprite;
     private readonly Font font;
     private readonly WorldMarkerSprites sprites;
-    private readonly System.Collections.Generic.Dictionary<int, Marker> markers = new();
-    private readonly System.Collections.Generic.HashSet<int> liveIds = new();
-    private readonly System.Collections.Generic.HashSet<int> dealerNpcIds = new();
-    private readonly System.Collections.Generic.HashSet<int> occupiedVehicleIds = new();
-    private readonly System.Collections.Generic.List<int> staleIds = new();
+    private readonly Dictionary<int, Marker> markers = new();
+    private readonly HashSet<int> liveIds = new();
+    private readonly HashSet<int> dealerNpcIds = new();
+    private readonly HashSet<int> occupiedVehicleIds = new();
+    private readonly List<int> staleIds = new();
     private float nextRefresh;
     private bool showDealers;
     private bool showVehicles;
@@ -84,7 +85,7 @@ internal sealed class WorldMarkers : System.IDisposable
         showVehicles = settings.ShowVehicles.Value;
         showVehicleNames = settings.ShowVehicleNames.Value;
         // An undefined enum value read from settings falls back to Portrait.
-        dealerStyle = System.Enum.IsDefined(typeof(CustomerMarkerStyle), settings.DealerStyle.Value)
+        dealerStyle = Enum.IsDefined(typeof(CustomerMarkerStyle), settings.DealerStyle.Value)
             ? settings.DealerStyle.Value
             : CustomerMarkerStyle.Portrait;
         dealerSize = (float)MapMath.ClampFinite(settings.DealerMarkerSize.Value, 12, 40, 24);
@@ -185,7 +186,7 @@ internal sealed class WorldMarkers : System.IDisposable
 
     internal void Update(Player localPlayer, bool showCoop, MapProjection projection,
         Vector2 center, float zoom, float rotation, float viewportSize, bool circle,
-        System.Collections.Generic.List<Rect> occupiedLabels)
+        List<Rect> occupiedLabels)
     {
         if (disposed || !showDealers && !showVehicles) return;
         occupiedVehicleIds.Clear();
@@ -217,8 +218,8 @@ internal sealed class WorldMarkers : System.IDisposable
 
     private void UpdateMarker(Marker marker, MapProjection projection, Vector2 center,
         float zoom, float rotation, float size, bool circle,
-        System.Collections.Generic.List<Rect> occupiedLabels,
-        System.Collections.Generic.HashSet<int> occupiedVehicles)
+        List<Rect> occupiedLabels,
+        HashSet<int> occupiedVehicles)
     {
         try
         {
@@ -399,7 +400,7 @@ internal sealed class WorldMarkers : System.IDisposable
     /// 6 high, centred on the marker.
     /// </summary>
     private static bool PlaceLabel(Marker marker, float x, float y, float halfSize, bool circle,
-        System.Collections.Generic.List<Rect> occupied)
+        List<Rect> occupied)
     {
         int height = marker.NameSize + 6;
         Rect right = new(x + marker.Radius + 4f, y - height / 2f, marker.LabelWidth, height);
@@ -410,7 +411,7 @@ internal sealed class WorldMarkers : System.IDisposable
     }
 
     private static bool TryPlaceLabel(Marker marker, Rect bounds, float x, float halfSize,
-        bool circle, System.Collections.Generic.List<Rect> occupied)
+        bool circle, List<Rect> occupied)
     {
         // All four corners must be inside. This is enough for a circular viewport too, because a
         // rectangle whose corners lie in a circle lies wholly in it.
