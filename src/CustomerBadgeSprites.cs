@@ -30,10 +30,9 @@ internal sealed class CustomerBadgeSprites : IDisposable
             {
                 // Each glyph is a signed distance in a square from -1 to 1, negative inside. The
                 // tick is two segments thickened by 0.115.
-                var stroke = Math.Min(
+                return Math.Min(
                     SegmentDistance(x, y, -0.68, -0.02, -0.20, -0.45),
                     SegmentDistance(x, y, -0.20, -0.45, 0.68, 0.50)) - 0.115;
-                return stroke;
             });
             (clockTexture, clockSprite) = CreateGlyph((x, y) =>
             {

@@ -76,7 +76,7 @@ internal sealed class CustomerMarkers : IDisposable
         showRegionLockedCustomers = settings.ShowRegionLockedCustomers.Value;
         // An out-of-range style value falls back to Portrait.
         style = Enum.IsDefined(typeof(CustomerMarkerStyle), settings.CustomerStyle.Value)
-            ? (CustomerMarkerStyle)settings.CustomerStyle.Value
+            ? settings.CustomerStyle.Value
             : CustomerMarkerStyle.Portrait;
         // Size is held to 12–40 and name size to 8–18. The given defaults are used as fallbacks.
         markerSize = (float)MapMath.ClampFinite(settings.CustomerMarkerSize.Value, 12, 40, 24);
@@ -359,12 +359,10 @@ internal sealed class CustomerMarkers : IDisposable
         // At size 24, badgeSize is 10.8 and badgeOffset is max(9.6, 7.02) = 9.6.
         var badgeSize = Math.Clamp(size * 0.45f, 8, 14);
         var badgeOffset = Math.Max(size * 0.40f, badgeSize * 0.65f);
-        var purchasedRect = marker.PurchasedBadge;
-        var dealRect = marker.DealBadge;
         var badgeRectSize = new Vector2(badgeSize, badgeSize);
-        dealRect.sizeDelta = badgeRectSize;
-        purchasedRect.sizeDelta = badgeRectSize;
-        marker.RegionBadge.sizeDelta = new Vector2(badgeSize, badgeSize);
+        marker.DealBadge.sizeDelta = badgeRectSize;
+        marker.PurchasedBadge.sizeDelta = badgeRectSize;
+        marker.RegionBadge.sizeDelta = badgeRectSize;
         // When both purchase and deal badges show, the purchase badge moves to lower-left and the
         // deal badge keeps lower-right.
         marker.PurchasedBadge.anchoredPosition = new Vector2(

@@ -529,8 +529,7 @@ internal sealed class MinimapHud : IDisposable
         RectTransform rect = new GameObject(name).AddComponent<RectTransform>();
         // worldPositionStays false keeps the new local values exact whatever the parent's scale.
         rect.SetParent(parent, false);
-        Vector2 center = new Vector2(0.5f, 0.5f);
-        rect.pivot = rect.anchorMin = rect.anchorMax = center;
+        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
         rect.sizeDelta = Vector2.zero;
         return rect;
     }
