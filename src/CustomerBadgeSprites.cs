@@ -46,11 +46,11 @@ internal sealed class CustomerBadgeSprites : IDisposable
                 // The lock body is a box with |x| ≤ 0.5 and y from -0.65 to 0.10.
                 var body = Math.Max(Math.Abs(x) - 0.5, Math.Max(-0.65 - y, y - 0.10));
                 var shackle = Math.Abs(Math.Sqrt(x * x + (y - 0.18) * (y - 0.18)) - 0.33) - 0.09;
-                var knotch = Math.Sqrt(x * x + (y + 0.22) * (y + 0.22)) - 0.085;
-                var clip = Math.Max(Math.Abs(x) - 0.05, Math.Max(-0.48 - y, y + 0.24));
+                var hole = Math.Sqrt(x * x + (y + 0.22) * (y + 0.22)) - 0.085;
+                var slot = Math.Max(Math.Abs(x) - 0.05, Math.Max(-0.48 - y, y + 0.24));
                 // Max(shape, -cut) subtracts the keyhole (a round hole plus a slot) from the union
                 // of body and shackle.
-                return Math.Max(Math.Min(body, shackle), -Math.Min(knotch, clip));
+                return Math.Max(Math.Min(body, shackle), -Math.Min(hole, slot));
             });
         }
         catch

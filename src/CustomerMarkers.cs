@@ -236,10 +236,10 @@ internal sealed class CustomerMarkers : IDisposable
             var halo = haloRect.gameObject.AddComponent<Image>();
             halo.sprite = circleSprite;
             halo.raycastTarget = false;
-            var circleRect = NewRect("Customer ring or dot", rootRect);
-            var circle = circleRect.gameObject.AddComponent<Image>();
-            circle.sprite = circleSprite;
-            circle.raycastTarget = false;
+            var ringRect = NewRect("Customer ring or dot", rootRect);
+            var ring = ringRect.gameObject.AddComponent<Image>();
+            ring.sprite = circleSprite;
+            ring.raycastTarget = false;
             var portraitMaskRect = NewRect("Portrait clip", rootRect);
             var portraitMaskImage = portraitMaskRect.gameObject.AddComponent<Image>();
             portraitMaskImage.sprite = circleSprite;
@@ -280,8 +280,8 @@ internal sealed class CustomerMarkers : IDisposable
                 Root = rootRect,
                 HaloRect = haloRect,
                 Halo = halo,
-                RingRect = circleRect,
-                Ring = circle,
+                RingRect = ringRect,
+                Ring = ring,
                 PortraitMask = portraitMaskRect,
                 Portrait = portrait,
                 LabelRect = labelRect,

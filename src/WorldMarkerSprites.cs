@@ -56,13 +56,13 @@ internal sealed class WorldMarkerSprites : IDisposable
     /// </summary>
     private static double DealerDistance(double x, double y)
     {
-        double head = RoundedBox(x, y, 0, -0.16, 0.70, 0.43, 0.07);
-        double body = RoundedBox(x, y, 0, 0.40, 0.32, 0.24, 0.05);
-        double lapel = RoundedBox(x, y, 0, 0.43, 0.17, 0.11, 0.025);
-        double briefcase = Math.Min(head, Math.Max(body, -lapel));
-        double handle = RoundedBox(x, y, 0, -0.07, 0.65, 0.035, 0.02);
-        double strap = RoundedBox(x, y, 0, -0.07, 0.10, 0.105, 0.025);
-        return Math.Min(Math.Max(briefcase, -handle), strap);
+        double caseBox = RoundedBox(x, y, 0, -0.16, 0.70, 0.43, 0.07);
+        double handle = RoundedBox(x, y, 0, 0.40, 0.32, 0.24, 0.05);
+        double handleHole = RoundedBox(x, y, 0, 0.43, 0.17, 0.11, 0.025);
+        double briefcase = Math.Min(caseBox, Math.Max(handle, -handleHole));
+        double seam = RoundedBox(x, y, 0, -0.07, 0.65, 0.035, 0.02);
+        double clasp = RoundedBox(x, y, 0, -0.07, 0.10, 0.105, 0.025);
+        return Math.Min(Math.Max(briefcase, -seam), clasp);
     }
 
     private static double VehicleDistance(double x, double y)
