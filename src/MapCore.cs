@@ -363,7 +363,7 @@ internal sealed class MinimapHud : IDisposable
         if (root.activeSelf != visible) { root.SetActive(visible); }
     }
 
-    internal void Update(Player player, PlayerCamera camera, MapPositionUtility projection,
+    internal void Update(Player player, PlayerCamera camera, MapPositionUtility utility,
                          Settings settings)
     {
         Image nativeImage = source.BackgroundImage;
@@ -402,12 +402,12 @@ internal sealed class MinimapHud : IDisposable
             Vector2 center = source.PoIContainer.rect.center;
             poiOffset = new Vector3(center.x, center.y, 0f);
         }
-        MapProjection mapped = new MapProjection(projection, poiParent, poiOffset,
-                                                 nativeRect, drawing);
+        MapProjection projection = new MapProjection(utility, poiParent, poiOffset,
+                                                     nativeRect, drawing);
         Transform playerTransform = player.IsInVehicle && player.CurrentVehicle != null
             ? player.CurrentVehicle.transform : player.transform;
         Vector3 playerPosition = playerTransform.position;
-        Vector2 center2D = mapped.Project(playerPosition);
+        Vector2 center2D = projection.Project(playerPosition);
         Vector3 forward = camera != null && camera.Camera != null
             ? camera.Camera.transform.forward : playerTransform.forward;
         forward.y = 0f;
@@ -416,7 +416,7 @@ internal sealed class MinimapHud : IDisposable
         if (forward.sqrMagnitude < 0.001f) { forward = playerTransform.forward; }
         // The heading is measured after projection, so any rotation or flip between world and map
         // space is already included.
-        Vector2 forward2D = mapped.Project(playerPosition + forward) - center2D;
+        Vector2 forward2D = projection.Project(playerPosition + forward) - center2D;
         float heading = (float)MapMath.Heading(forward2D.x, forward2D.y);
         // Rotating the layer by the heading turns the view direction to screen-up. The arrow's
         // rotation is then 0 when the map rotates, and -heading when it stays north-up.
@@ -430,9 +430,9 @@ internal sealed class MinimapHud : IDisposable
         // Order matters. Customers need the dealer IDs refreshed here, and world markers then
         // avoid the labels customers have already taken.
         worldMarkers.RefreshSources();
-        customers.Update(settings, mapped, center2D, zoom, layerAngle, size, circular,
+        customers.Update(settings, projection, center2D, zoom, layerAngle, size, circular,
                          worldMarkers.DealerNpcIds);
-        worldMarkers.Update(player, settings.ShowCoop.Value, mapped, center2D, zoom,
+        worldMarkers.Update(player, settings.ShowCoop.Value, projection, center2D, zoom,
                             layerAngle, size, circular, customers.OccupiedLabels);
         RefreshPeers(player, settings.ShowCoop.Value);
         foreach (var item in peers.Values)
@@ -441,7 +441,7 @@ internal sealed class MinimapHud : IDisposable
             if (peer == null) { item.Rect.gameObject.SetActive(false); continue; }
             Transform peerTransform = peer.IsInVehicle && peer.CurrentVehicle != null
                 ? peer.CurrentVehicle.transform : peer.transform;
-            Vector2 peer2D = mapped.Project(peerTransform.position);
+            Vector2 peer2D = projection.Project(peerTransform.position);
             var relative = MapMath.RelativePoint(peer2D.x, peer2D.y, center2D.x, center2D.y,
                                                  zoom, layerAngle);
             // Markers closer than 7 units to the edge are hidden rather than clipped.
