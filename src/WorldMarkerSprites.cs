@@ -67,16 +67,16 @@ internal sealed class WorldMarkerSprites : IDisposable
 
     private static double VehicleDistance(double x, double y)
     {
-        double roadster = RoundedBox(x, y, 0, -0.10, 0.68, 0.38, 0.07);
+        double body = RoundedBox(x, y, 0, -0.10, 0.68, 0.38, 0.07);
         double cabin = PolygonDistance(x, y, Cabin);
         double leftTire = RoundedBox(x, y, -0.48, -0.53, 0.12, 0.15, 0.025);
         double rightTire = RoundedBox(x, y, 0.48, -0.53, 0.12, 0.15, 0.025);
-        double vehicle = Math.Min(Math.Min(roadster, cabin), Math.Min(leftTire, rightTire));
+        double vehicle = Math.Min(Math.Min(body, cabin), Math.Min(leftTire, rightTire));
         double windshield = PolygonDistance(x, y, Windshield);
-        double sideWindows = Math.Min(RoundedBox(x, y, -0.40, 0.02, 0.13, 0.06, 0.02),
+        double headlights = Math.Min(RoundedBox(x, y, -0.40, 0.02, 0.13, 0.06, 0.02),
             RoundedBox(x, y, 0.40, 0.02, 0.13, 0.06, 0.02));
-        double divider = RoundedBox(x, y, 0, -0.22, 0.22, 0.04, 0.02);
-        return Math.Max(vehicle, -Math.Min(windshield, Math.Min(sideWindows, divider)));
+        double grille = RoundedBox(x, y, 0, -0.22, 0.22, 0.04, 0.02);
+        return Math.Max(vehicle, -Math.Min(windshield, Math.Min(headlights, grille)));
     }
 
     private static double BikeDistance(double x, double y)
@@ -89,12 +89,12 @@ internal sealed class WorldMarkerSprites : IDisposable
             SegmentDistance(x, y, -0.48, -0.32, -0.10, 0.12),
             SegmentDistance(x, y, -0.10, 0.12, 0.21, -0.32)) - 0.07;
         frame = Math.Min(frame, SegmentDistance(x, y, -0.48, -0.32, 0.21, -0.32) - 0.07);
-        double saddle = RoundedBox(x, y, -0.02, 0.08, 0.23, 0.14, 0.07);
-        double handlebar = SegmentDistance(x, y, -0.31, 0.23, -0.07, 0.23) - 0.08;
+        double engine = RoundedBox(x, y, -0.02, 0.08, 0.23, 0.14, 0.07);
+        double seat = SegmentDistance(x, y, -0.31, 0.23, -0.07, 0.23) - 0.08;
         double fork = SegmentDistance(x, y, 0.48, -0.32, 0.30, 0.30) - 0.07;
-        double stem = SegmentDistance(x, y, 0.30, 0.30, 0.16, 0.38) - 0.07;
+        double handlebar = SegmentDistance(x, y, 0.30, 0.30, 0.16, 0.38) - 0.07;
         return Math.Min(Math.Min(leftWheel, rightWheel),
-            Math.Min(Math.Min(frame, saddle), Math.Min(handlebar, Math.Min(fork, stem))));
+            Math.Min(Math.Min(frame, engine), Math.Min(seat, Math.Min(fork, handlebar))));
     }
 
     /// <summary>
