@@ -305,8 +305,7 @@ namespace UnityEngine
         public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
-        public Color[]? Pixels { get; private set; }
-        public void SetPixels(Color[] colors) => Pixels = (Color[])colors.Clone();
+        public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
